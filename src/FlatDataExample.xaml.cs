@@ -156,6 +156,8 @@ namespace PivotGridTest
             else
                 PeopleGrid.DataSource = this.FindResource("PersonFlatDataSource") as IOlapViewModel;
 
+            // The filters and the expansion follow the source that is shown.
+            FilterHelper.FlatDataSource = PeopleGrid.DataSource as FlatDataSource;
             ExpandDimensions();
         }
 
@@ -182,7 +184,8 @@ namespace PivotGridTest
             };
 
             pctCube.DimensionSettings.Add(incPctDimension);
-            
+            pctDataSource.ItemsSource = People;
+
             PeopleGrid.DataSource = pctDataSource;
         }
 
@@ -223,8 +226,8 @@ namespace PivotGridTest
         private void GenderCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             // Null is skipped because the binding can push null while ItemsSource is being
-            // replaced.
-            if (SelectedGender != null)
+            // replaced, and so is every selection made before the grid has its data source.
+            if (SelectedGender != null && PeopleGrid.DataSource != null)
             {
                 // Clears the "All" member first, then selects only the chosen value. When
                 // SelectedGender is "All" the second call switches "All" back on.
@@ -236,7 +239,7 @@ namespace PivotGridTest
 
         private void TypeCodeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            if (SelectedTypeCode != null)
+            if (SelectedTypeCode != null && PeopleGrid.DataSource != null)
             {
                 // Same clear-then-select order as the gender filter, applied to the TypeCode
                 // hierarchy.

@@ -9,6 +9,7 @@ using Infragistics.Olap.Data;
 using System.Collections.ObjectModel;
 using System.Threading;
 using Infragistics.Olap.FlatData;
+using ExecutionContext = Infragistics.Olap.ExecutionContext;
 
 namespace PivotGridTest
 {
@@ -330,12 +331,15 @@ namespace PivotGridTest
         {
             UsePctTotalMeasure = !UsePctTotalMeasure;
             ((System.Windows.Controls.Button)sender).Content = "Toggle Measure" + (UsePctTotalMeasure ? " (Currently: Percentages)" : " (Currently: Income)");
-            // Swaps between the two XAML sources; FilterHelper is not updated and still holds the
-            // income source.
+            // Swaps between the two XAML sources; the result handler and FilterHelper move to the
+            // source that is shown.
+            this.PeopleGrid.DataSource.ResultChanged -= this.DataSource_ResultChanged;
             if (UsePctTotalMeasure)
-                this.PeopleGrid.DataSource = (IOlapViewModel)this.FindResource("PersonFlatDataSourcePct");
+                BuildPctDataSource();
             else
                 this.PeopleGrid.DataSource = (IOlapViewModel)this.FindResource("PersonFlatDataSource");
+            this.PeopleGrid.DataSource.ResultChanged += this.DataSource_ResultChanged;
+            FilterHelper.FlatDataSource = (FlatDataSource)this.PeopleGrid.DataSource;
             // Replacing the data source resets its layout, so the row and column members are
             // expanded again.
             ExpandDimensions();
@@ -364,6 +368,7 @@ namespace PivotGridTest
                 Aggregator = new PctTotalAggregator(ds, "ReferenceIncome")
             };
             cubeMetadata.DimensionSettings.Add(incomeMetadata);
+            ds.ItemsSource = People;
             this.PeopleGrid.DataSource = ds;
         }
 
@@ -452,7 +457,7 @@ namespace PivotGridTest
         {
             try
             {
-                Window window = new FlatDataExample();
+                Window window = e.Args.Contains("MainWindow") ? (Window)new MainWindow() : new FlatDataExample();
                 window.Show();
             }
             catch (Exception ex)
