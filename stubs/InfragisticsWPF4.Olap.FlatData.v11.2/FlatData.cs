@@ -9,7 +9,7 @@ using Infragistics.Olap.Data;
 
 namespace Infragistics.Olap.FlatData
 {
-    public enum DimensionType { Dimension, Measure }
+    public enum DimensionType { Measure }
 
     public enum DimensionsGenerationMode { Property }
 
@@ -147,7 +147,7 @@ namespace Infragistics.Olap.FlatData
             List<object> records = indexes.Select(i => _items[i]).ToList();
             DimensionMetadata setting = CubesSettings.Where(cube => cube.DataTypeFullName == Cube.ItemType.FullName)
                 .SelectMany(cube => cube.DimensionSettings)
-                .LastOrDefault(d => d.DimensionType == DimensionType.Measure && d.SourcePropertyName == Measures);
+                .LastOrDefault(d => d.SourcePropertyName == Measures);
             object value = setting == null
                 ? records.Sum(record => Convert.ToDecimal(measure.GetValue(record)))
                 : setting.Aggregator.Aggregate(measure, records);

@@ -1,10 +1,8 @@
 // Stand-in for the commercial control suite that no registry serves: the view-model contracts and
 // the data source base that the pivot grid and its callers use.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows.Markup;
 using Infragistics.Olap.Data;
 
