@@ -149,16 +149,21 @@ namespace PivotGridTest
             UsePctTotalMeasure = !UsePctTotalMeasure;
             (sender as System.Windows.Controls.Button).Content = "Toggle Measure" + (UsePctTotalMeasure ? " (Currently: Percentages)" : " (Currently: Income)");
 
-            // Each switch into percentage mode calls BuildPctDataSource again, which adds another
-            // CubeMetadata to the same shared resource every time.
+            PeopleGrid.DataSource.ResultChanged -= FilterHelper.OnResultChanged;
+            // Each switch into percentage mode calls BuildPctDataSource again, which replaces the
+            // CubeMetadata of the shared resource.
             if (UsePctTotalMeasure)
                 BuildPctDataSource();
             else
                 PeopleGrid.DataSource = this.FindResource("PersonFlatDataSource") as IOlapViewModel;
 
-            // The filters and the expansion follow the source that is shown.
+            // The filters, the expansion and the result handler follow the source that is shown.
             FilterHelper.FlatDataSource = PeopleGrid.DataSource as FlatDataSource;
+            PeopleGrid.DataSource.ResultChanged += FilterHelper.OnResultChanged;
             ExpandDimensions();
+            // The combo boxes' choices apply to the source that is shown.
+            GenderCombo_SelectionChanged(GenderCombo, null);
+            TypeCodeCombo_SelectionChanged(TypeCodeCombo, null);
         }
 
         private void BuildPctDataSource()
@@ -169,6 +174,7 @@ namespace PivotGridTest
             //
             pctDataSource.DimensionsGenerationMode = DimensionsGenerationMode.Property;
 
+            pctDataSource.CubesSettings.Clear();
             var pctCube = new CubeMetadata();
             pctCube.DisplayName = "People";
             pctCube.DataTypeFullName = typeof(Person).FullName;
@@ -191,16 +197,17 @@ namespace PivotGridTest
 
         private void ExpandDimensions()
         {
-            // Reset to unsignalled on every expand. Set is only called from the
-            // LoadFilterMembersCompleted handlers, and nothing in this file waits on it.
+            // Reset to unsignalled on every expand. Nothing in this file sets or waits on it; the
+            // LoadFilterMembersCompleted handlers release the helper's event, which
+            // ExpandHierarchy waits on.
             _mre = new ManualResetEvent(false);
             // Layout updates are held back while many members expand, then released once at the
             // end.
             PeopleGrid.DataSource.DeferredLayoutUpdate = true;
             var genderFilter = FilterHelper.GetFilterViewModel("Gender");
-            // A new handler is added each time this method runs, so handlers build up on the
-            // filter view model over repeated refreshes and toggles.
-            genderFilter.LoadFilterMembersCompleted += (s, f) => _mre.Set();
+            // Detached first, so repeated refreshes and toggles keep one handler on the view model.
+            genderFilter.LoadFilterMembersCompleted -= FilterHelper.OnLoadFilterMembersCompleted;
+            genderFilter.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             // Only members that are already loaded get expanded. Members loaded later are not
             // expanded by this loop.
             foreach (var filterMember in genderFilter.FilterMembers)
@@ -209,7 +216,8 @@ namespace PivotGridTest
                 FilterHelper.ExpandHierarchy(genderMember, true);
             }
             var ageGroupFilter = FilterHelper.GetFilterViewModel("AgeGroup");
-            ageGroupFilter.LoadFilterMembersCompleted += (s, f) => _mre.Set();
+            ageGroupFilter.LoadFilterMembersCompleted -= FilterHelper.OnLoadFilterMembersCompleted;
+            ageGroupFilter.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             foreach (var filterMember in ageGroupFilter.FilterMembers)
             {
                 var ageGroupMember = filterMember as IFilterMember;

@@ -20,7 +20,8 @@ namespace PivotGridTest
     public class XAMPivotFilterHelper<T>
     {
         /// <summary>
-        /// Signalled by the LoadFilterMembersCompleted handlers attached in FilterOption; each
+        /// Signalled by OnLoadFilterMembersCompleted, which FilterOption and the windows'
+        /// ExpandDimensions attach to the hierarchies' LoadFilterMembersCompleted; each
         /// SetFilter and ExpandHierarchy call replaces it, so only the newest instance can be
         /// released.
         /// </summary>
@@ -43,8 +44,8 @@ namespace PivotGridTest
             if (!filter.IsExpanded)
             {
                 filter.IsExpanded = true;
-                // Blocks until LoadFilterMembersCompleted sets _mre; the handler is only attached
-                // by FilterOption, so called any other way nothing signals it.
+                // Blocks until OnLoadFilterMembersCompleted sets _mre, so the hierarchy must have
+                // it attached.
                 _mre.WaitOne();
             }
             foreach (IFilterMember item in filter.FilterMembers)
@@ -115,9 +116,9 @@ namespace PivotGridTest
             IFilterViewModel fvmPc = this.GetFilterViewModel(tag);
             if (fvmPc == null)
                 return;
-            // Adds a new handler on each call, so repeated calls stack handlers on the same view
-            // model.
-            fvmPc.LoadFilterMembersCompleted += (s, e) => _mre.Set();
+            // Detached first, so repeated calls keep one handler on the view model.
+            fvmPc.LoadFilterMembersCompleted -= OnLoadFilterMembersCompleted;
+            fvmPc.LoadFilterMembersCompleted += OnLoadFilterMembersCompleted;
             if (fvmPc.FilterMembers != null)
             {
                 foreach (IFilterMember item in fvmPc.FilterMembers)
@@ -131,7 +132,8 @@ namespace PivotGridTest
         public void FilterOption(IFilterViewModel fvm, string value, bool set = true)
         {
 
-            fvm.LoadFilterMembersCompleted += (s, e) => _mre.Set();
+            fvm.LoadFilterMembersCompleted -= OnLoadFilterMembersCompleted;
+            fvm.LoadFilterMembersCompleted += OnLoadFilterMembersCompleted;
             if (fvm.FilterMembers != null)
             {
                 foreach (IFilterMember item in fvm.FilterMembers)
@@ -141,6 +143,14 @@ namespace PivotGridTest
             }
             fvm.CommitChanges();
 
+        }
+
+        /// <summary>
+        /// Releases the wait in SetFilter and ExpandHierarchy once a hierarchy's members are loaded.
+        /// </summary>
+        public void OnLoadFilterMembersCompleted(object sender, EventArgs e)
+        {
+            _mre.Set();
         }
 
         /// <summary>
@@ -352,6 +362,8 @@ namespace PivotGridTest
         private void BuildPctDataSource()
         {
             FlatDataSource ds = (FlatDataSource)this.FindResource("PersonFlatDataSourcePct");
+            // Replaces the cube of an earlier toggle rather than adding another.
+            ds.CubesSettings.Clear();
             var cubeMetadata = new CubeMetadata
             {
                 DisplayName = "People",
@@ -375,14 +387,15 @@ namespace PivotGridTest
         // Just expands the Row and Column heirarchy descendants
         private void ExpandDimensions()
         {
-            // A fresh event for the load-completed handlers below; the helper signals its own
-            // _mre, not this one.
+            // The window's own event; the load-completed handlers below release the helper's,
+            // which ExpandHierarchy waits on.
             _mre = new ManualResetEvent(false);
 
             // Defers layout while many members expand so the grid redraws once at the end.
             this.PeopleGrid.DataSource.DeferredLayoutUpdate = true;
             IFilterViewModel fvm = FilterHelper.GetFilterViewModel("Gender");
-            fvm.LoadFilterMembersCompleted += (s, f) => _mre.Set();
+            fvm.LoadFilterMembersCompleted -= FilterHelper.OnLoadFilterMembersCompleted;
+            fvm.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             foreach (IFilterMember item in fvm.FilterMembers)
             {
                 IFilterMember im = item;
@@ -390,7 +403,8 @@ namespace PivotGridTest
             }
 
             fvm = FilterHelper.GetFilterViewModel("AgeGroup");
-            fvm.LoadFilterMembersCompleted += (s, f) => _mre.Set();
+            fvm.LoadFilterMembersCompleted -= FilterHelper.OnLoadFilterMembersCompleted;
+            fvm.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             foreach (IFilterMember item in fvm.FilterMembers)
             {
                 IFilterMember im = item;
