@@ -27,7 +27,7 @@ namespace PivotGridTest
                 new Person { Gender="F", TypeCode="B", AgeGroup = 3, Income = 112M, ReferenceIncome = 5000M},
                 new Person { Gender="F", TypeCode="D", AgeGroup = 3, Income = 95M, ReferenceIncome = 5000M},
                 new Person { Gender="F", TypeCode="E", AgeGroup = 2, Income = 130M, ReferenceIncome = 5000M}
-            }.Select(p => p);
+            };
             return people.AsQueryable();
         }
     }

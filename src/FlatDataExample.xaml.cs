@@ -210,17 +210,15 @@ namespace PivotGridTest
             genderFilter.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             // Only members that are already loaded get expanded. Members loaded later are not
             // expanded by this loop.
-            foreach (var filterMember in genderFilter.FilterMembers)
+            foreach (IFilterMember genderMember in genderFilter.FilterMembers)
             {
-                var genderMember = filterMember as IFilterMember;
                 FilterHelper.ExpandHierarchy(genderMember, true);
             }
             var ageGroupFilter = FilterHelper.GetFilterViewModel("AgeGroup");
             ageGroupFilter.LoadFilterMembersCompleted -= FilterHelper.OnLoadFilterMembersCompleted;
             ageGroupFilter.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
-            foreach (var filterMember in ageGroupFilter.FilterMembers)
+            foreach (IFilterMember ageGroupMember in ageGroupFilter.FilterMembers)
             {
-                var ageGroupMember = filterMember as IFilterMember;
                 FilterHelper.ExpandHierarchy(ageGroupMember, true);
             }
             PeopleGrid.DataSource.DeferredLayoutUpdate = false;

@@ -171,7 +171,7 @@ namespace PivotGridTest
         /// </summary>
         public void HierarchyChanged(object sender, AsyncCompletedEventArgs e)
         {
-            DataSourceBase ds = ((DataSourceBase)sender);
+            DataSourceBase ds = (DataSourceBase)sender;
             ds.ResultChanged -= new EventHandler<AsyncCompletedEventArgs>(HierarchyChanged);
             ds.HierarchyExpansionMode = HierarchyExpansionMode.SetLevelsInHierarchy;
             ds.UpdateVisualMembers(ExecutionContext.Rows);
@@ -261,10 +261,10 @@ namespace PivotGridTest
             this.Loaded -= MainWindow_Loaded;
 
             // set the PivotGrid's datasource to the flat datasource instance defined in xaml
-            (this.PeopleGrid).DataSource = (IOlapViewModel)this.FindResource("PersonFlatDataSource");
+            this.PeopleGrid.DataSource = (IOlapViewModel)this.FindResource("PersonFlatDataSource");
 
             // hook up an event for when the PivotGrid is finished updating it's view
-            (this.PeopleGrid).DataSource.ResultChanged +=
+            this.PeopleGrid.DataSource.ResultChanged +=
                 new System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(this.DataSource_ResultChanged);
             
             FilterHelper = new XAMPivotFilterHelper<Person>
@@ -398,8 +398,7 @@ namespace PivotGridTest
             fvm.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             foreach (IFilterMember item in fvm.FilterMembers)
             {
-                IFilterMember im = item;
-                FilterHelper.ExpandHierarchy(im, true);
+                FilterHelper.ExpandHierarchy(item, true);
             }
 
             fvm = FilterHelper.GetFilterViewModel("AgeGroup");
@@ -407,8 +406,7 @@ namespace PivotGridTest
             fvm.LoadFilterMembersCompleted += FilterHelper.OnLoadFilterMembersCompleted;
             foreach (IFilterMember item in fvm.FilterMembers)
             {
-                IFilterMember im = item;
-                FilterHelper.ExpandHierarchy(im, true);
+                FilterHelper.ExpandHierarchy(item, true);
             }
 
             this.PeopleGrid.DataSource.DeferredLayoutUpdate = false;

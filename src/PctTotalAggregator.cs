@@ -49,8 +49,7 @@ namespace PivotGridTest
             }
             // An empty cell or zero reference yields 0 instead of dividing by zero.
             decimal value = (denominator == 0.0) ? 0m : (decimal)(numerator / denominator);
-            IAggregationResult<decimal, decimal> newResult = new SingleResult<decimal>(value);
-            return newResult;
+            return new SingleResult<decimal>(value);
         }
     }
 }
