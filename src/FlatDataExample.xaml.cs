@@ -73,17 +73,17 @@ namespace PivotGridTest
             // Initialize People so maybe we can find it in resources once window is loaded...
             //
             People = new ObservableCollection<Person>();
-            this.Loaded += MainWindow_Loaded;
+            this.Loaded += FlatDataExample_Loaded;
         }
 
         #region Methods
 
         #region Initialization_Methods
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void FlatDataExample_Loaded(object sender, RoutedEventArgs e)
         {
             // Unhooked on first run so the sample data and combo lists are built once per window.
-            this.Loaded -= MainWindow_Loaded;
+            this.Loaded -= FlatDataExample_Loaded;
 
             // Only used to refresh the grid if one of the combo boxes has changed... :)
             //

@@ -55,7 +55,7 @@ namespace PivotGridTest
         }
         /// <summary>
         /// Looks up a hierarchy by caption in Filters, then Rows, then Columns, returning the first
-        /// match and null when none matches. Callers cast the result, so a match must be an
+        /// match and null when none matches. The match is cast, so it must be an
         /// IFilterViewModel.
         /// </summary>
         public IFilterViewModel GetFilterViewModel(string caption)
@@ -113,20 +113,20 @@ namespace PivotGridTest
         /// </summary>
         public void FilterOption(string tag, string value, bool set = true)
         {
-            IFilterViewModel fvmPc = this.GetFilterViewModel(tag);
-            if (fvmPc == null)
+            IFilterViewModel fvm = this.GetFilterViewModel(tag);
+            if (fvm == null)
                 return;
             // Detached first, so repeated calls keep one handler on the view model.
-            fvmPc.LoadFilterMembersCompleted -= OnLoadFilterMembersCompleted;
-            fvmPc.LoadFilterMembersCompleted += OnLoadFilterMembersCompleted;
-            if (fvmPc.FilterMembers != null)
+            fvm.LoadFilterMembersCompleted -= OnLoadFilterMembersCompleted;
+            fvm.LoadFilterMembersCompleted += OnLoadFilterMembersCompleted;
+            if (fvm.FilterMembers != null)
             {
-                foreach (IFilterMember item in fvmPc.FilterMembers)
+                foreach (IFilterMember item in fvm.FilterMembers)
                 {
                     this.SetFilter(item, value, set);
                 }
             }
-            fvmPc.CommitChanges();
+            fvm.CommitChanges();
 
         }
         public void FilterOption(IFilterViewModel fvm, string value, bool set = true)
